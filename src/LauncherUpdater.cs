@@ -25,7 +25,7 @@ public class LauncherUpdater : MonoBehaviour
     private const int MaxFails = 3; // 完整性檢查失敗的最大次數
     void Awake()
     {
-        ServerUrl = "https://updates.example/game/PC_Exe_Update";
+        ServerUrl = System.Environment.GetEnvironmentVariable("UPDATE_SERVER_URL") ?? "https://updates.example/game/PC_Exe_Update";
         BuildTypeText.text = "Release";
         StartCoroutine(CheckForUpdates());
     }
