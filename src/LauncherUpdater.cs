@@ -215,6 +215,7 @@ public class LauncherUpdater : MonoBehaviour
         logText = "正在解壓縮 " + fileName + "...";
 
         bool isDone = false;
+        bool failed = false;
         Task.Run(() =>
         {
             try
@@ -226,6 +227,7 @@ public class LauncherUpdater : MonoBehaviour
             catch (System.Exception ex)
             {
                 logText = $"解壓縮失敗: {fileName} - {ex.Message}";
+                failed = true;
             }
             finally
             {
@@ -236,6 +238,10 @@ public class LauncherUpdater : MonoBehaviour
         while (!isDone)
         {
             yield return null; // 等待解壓縮完成
+        }
+        if (failed)
+        {
+            yield return new WaitUntil(() => false); // 停在錯誤，不保存新的 Update.txt
         }
     }
 }

@@ -110,11 +110,15 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void PackageMissingOnServerLeavesNoPartialFile()
+    public void FailedPackageLeavesNoPartialFileNorManifest()
     {
         Assert.False(Run("下載失敗: ", "Missing.zip|1"));
         Assert.Equal("下載失敗: Missing.zip", launcher.statusText.text);
         Assert.False(File.Exists(Path.Combine(game, "Missing.zip")));
+        // 解壓縮失敗時不保存新的 Update.txt
+        File.WriteAllText(Path.Combine(server, "Data.zip"), "x");
+        Assert.False(Run("解壓縮失敗: Data.zip", "XQJ_TW.zip|1", "Data.zip|1"));
+        Assert.False(File.Exists(Path.Combine(game, "Update.txt")));
     }
 
     [Fact]
