@@ -37,7 +37,7 @@ public class LauncherUpdater : MonoBehaviour
     {
         string appDirectory = Directory.GetParent(Application.dataPath).FullName;
         gameDirectoryPath = Path.Combine(appDirectory, "Game");
-        // 确保遊戲目錄存在
+        // 確保遊戲目錄存在
         if (!Directory.Exists(gameDirectoryPath))
         {
             Directory.CreateDirectory(gameDirectoryPath);
@@ -62,7 +62,7 @@ public class LauncherUpdater : MonoBehaviour
             }
         }
 
-        // 比对 Update.txt
+        // 比對 Update.txt
         logText = "正在比對更新項目...";
         Dictionary<string, string> remoteUpdateItems = ParseUpdateFile(tempUpdateFile);
         Dictionary<string, string> localUpdateItems = File.Exists(localUpdateFile) ? ParseUpdateFile(localUpdateFile) : new Dictionary<string, string>();
